@@ -25,6 +25,7 @@ namespace MultiServer_Chess
             // 서버 객체 멈춤.
             ServiceHost.Abort();
             ServiceHost.Close();
+            WbDB.Singleton.Close();
         }
     }
 }

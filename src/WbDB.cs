@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.Data;
 using System.Data.SqlClient;
@@ -22,8 +23,7 @@ namespace MultiServer_Chess
             if (conn != null && conn.State == ConnectionState.Open)
                 throw new Exception("이미 연결된 상태입니다.");
 
-            conn.ConnectionString = @"Server=db.example\SQLEXPRESS;database=
-                                   sample;uid=YOUR_DB_USER;pwd=YOUR_DB_PASSWORD;";
+            conn.ConnectionString = ConfigurationManager.ConnectionStrings["sample"].ConnectionString;
             conn.Open();
             
         }
