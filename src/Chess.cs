@@ -109,6 +109,8 @@ namespace MultiServer_Chess
         public void Leave(string name)
         {
             string msg = String.Format(name + "이가 나갔습니다");
+            lock (syncObj)
+                List.RemoveAll(item => item.name == name);
             BroadcastMessage(name, "UserLeave");
         }
 
@@ -210,7 +212,7 @@ namespace MultiServer_Chess
             }
             catch
             {
-                Leave(name);
+                throw; // EndAsync가 콜백이 실패한 사용자를 목록에서 뺌.
             }
         }
 

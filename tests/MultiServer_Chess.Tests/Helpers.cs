@@ -76,7 +76,7 @@ namespace MultiServer_Chess.Tests
 
         T Open<T>(string addr)
         {
-            DuplexChannelFactory<T> factory = new DuplexChannelFactory<T>(new InstanceContext(this), new NetTcpBinding(SecurityMode.None), addr);
+            DuplexChannelFactory<T> factory = new DuplexChannelFactory<T>(new InstanceContext(this), new NetTcpBinding(SecurityMode.None) { SendTimeout = TimeSpan.FromSeconds(20) }, addr);
             factories.Add(factory);
             return factory.CreateChannel();
         }
