@@ -3,8 +3,7 @@ using Xunit;
 
 namespace MultiServer_Chess.Tests
 {
-    [Collection("server")]
-    public class ChessTests
+    public class ChessTests : IClassFixture<Server>
     {
         // 작업 2: 목록의 이름은 true, 참여한 모두가 UserEnter를 받음. 목록에 없는 이름은 false, 아무도 통보받지 않음.
         [Fact]
@@ -12,13 +11,14 @@ namespace MultiServer_Chess.Tests
         {
             using (Client a = new Client())
             using (Client b = new Client())
+            using (Client stranger = new Client())
             {
                 Assert.True(a.Chess().Join("Player01"));
                 Assert.True(b.Chess().Join("Player02"));
                 Assert.True(a.WaitFor("UserEnter Player02"));
                 Assert.True(b.WaitFor("UserEnter Player02"));
 
-                Assert.False(new Client().Chess().Join("Stranger"));
+                Assert.False(stranger.Chess().Join("Stranger"));
                 Thread.Sleep(1000);
                 Assert.DoesNotContain("UserEnter Stranger", a.Events);
                 Assert.Equal(2, a.Events.Count);
@@ -41,7 +41,7 @@ namespace MultiServer_Chess.Tests
                 drops.Dispose(); // Leave 없이 끊김
 
                 // 양방향 콜백이 남은 세션 대신 새 채널로 Leave (README의 Mono 참고).
-                new Client().Chess().Leave("Player04");
+                leaves.Chess().Leave("Player04");
                 Assert.True(stays.WaitFor("UserLeave Player04"));
 
                 Assert.True(next.Chess().Join("Player06"));

@@ -62,9 +62,6 @@ namespace MultiServer_Chess.Tests
         }
     }
 
-    [CollectionDefinition("server")]
-    public class ServerCollection : ICollectionFixture<Server> { }
-
     // 게임 클라이언트 역할: 받은 콜백을 "이름 값"으로 적어 둠.
     public class Client : IChessCallback, IUserCallback, IDisposable
     {
