@@ -116,6 +116,7 @@ namespace MultiServer_Chess
 
         public void RoomListConnect(string name)
         {
+            listback = OperationContext.Current.GetCallbackChannel<IUserCallback>();
             GameRoom list = new GameRoom();
             list.MyRoom = new UserInfo(_UserHandler);
             list.Pname = name;
