@@ -93,7 +93,7 @@ namespace MultiServer_Chess
             SqlParameter prmNickName = new SqlParameter("@NickName", tournament.NickName);
             cmd.Parameters.Add(prmNickName);
 
-            SqlParameter prmUsers = new SqlParameter("@Users", tournament.Users);
+            SqlParameter prmUsers = new SqlParameter("@Users", string.Join(",", tournament.Users));
             cmd.Parameters.Add(prmUsers);
 
             SqlParameter prmWinner = new SqlParameter("@Winner", tournament.Winner);
