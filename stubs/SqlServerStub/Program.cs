@@ -27,7 +27,6 @@ namespace SqlServerStub
                 cmd.ExecuteNonQuery();
 
             var listener = new TcpListener(IPAddress.Loopback, 1433);
-            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
             Console.WriteLine("SQL Server 스탠드인 127.0.0.1:1433");
             while (true)

@@ -1,10 +1,15 @@
+using System;
 using System.Threading;
 using Xunit;
 
 namespace MultiServer_Chess.Tests
 {
-    public class ChessTests : IClassFixture<Server>
+    public class ChessTests : IDisposable
     {
+        // 테스트마다 새 서버: Mono의 WCF에서 끝난 세션의 스레드가 다음 테스트를 막지 않게.
+        readonly Server server = new Server();
+        public void Dispose() { server.Dispose(); }
+
         // 작업 2: 목록의 이름은 true, 참여한 모두가 UserEnter를 받음. 목록에 없는 이름은 false, 아무도 통보받지 않음.
         [Fact]
         public void JoinTellsEveryJoinedPlayer()
@@ -13,12 +18,13 @@ namespace MultiServer_Chess.Tests
             using (Client b = new Client())
             using (Client stranger = new Client())
             {
-                Assert.True(a.Chess().Join("Player01"));
-                Assert.True(b.Chess().Join("Player02"));
+                IChess chessA = a.Chess(), chessB = b.Chess(), chessStranger = stranger.Chess();
+                Assert.True(chessA.Join("Player01"));
+                Assert.True(chessB.Join("Player02"));
                 Assert.True(a.WaitFor("UserEnter Player02"));
                 Assert.True(b.WaitFor("UserEnter Player02"));
 
-                Assert.False(stranger.Chess().Join("Stranger"));
+                Assert.False(chessStranger.Join("Stranger"));
                 Thread.Sleep(1000);
                 Assert.DoesNotContain("UserEnter Stranger", a.Events);
                 Assert.Equal(2, a.Events.Count);
@@ -34,17 +40,19 @@ namespace MultiServer_Chess.Tests
             using (Client drops = new Client())
             using (Client next = new Client())
             {
-                Assert.True(stays.Chess().Join("Player03"));
-                Assert.True(leaves.Chess().Join("Player04"));
-                Assert.True(drops.Chess().Join("Player05"));
+                // 양방향 콜백이 남은 세션 대신 새 채널로 Leave (README의 Mono 참고).
+                IChess chessStays = stays.Chess(), chessLeaves = leaves.Chess(), chessDrops = drops.Chess();
+                IChess leave = leaves.Chess(), chessNext = next.Chess();
+                Assert.True(chessStays.Join("Player03"));
+                Assert.True(chessLeaves.Join("Player04"));
+                Assert.True(chessDrops.Join("Player05"));
                 Assert.True(stays.WaitFor("UserEnter Player05"));
                 drops.Dispose(); // Leave 없이 끊김
 
-                // 양방향 콜백이 남은 세션 대신 새 채널로 Leave (README의 Mono 참고).
-                leaves.Chess().Leave("Player04");
+                leave.Leave("Player04");
                 Assert.True(stays.WaitFor("UserLeave Player04"));
 
-                Assert.True(next.Chess().Join("Player06"));
+                Assert.True(chessNext.Join("Player06"));
                 Assert.True(stays.WaitFor("UserEnter Player06"));
                 Thread.Sleep(1000);
                 Assert.DoesNotContain("UserEnter Player06", leaves.Events);

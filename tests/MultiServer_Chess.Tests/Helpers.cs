@@ -39,10 +39,10 @@ namespace MultiServer_Chess.Tests
                 RedirectStandardOutput = true,
                 StandardOutputEncoding = Encoding.UTF8,
             });
-            p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) { lines.Add(e.Data); Monitor.PulseAll(lines); } };
+            p.OutputDataReceived += (s, e) => { lock (lines) { lines.Add(e.Data); Monitor.PulseAll(lines); } }; // 끝나면 null
             p.BeginOutputReadLine();
             lock (lines)
-                while (!lines.Exists(l => l.Contains(ready)))
+                while (!lines.Exists(l => l != null && l.Contains(ready)))
                     Assert.True(Monitor.Wait(lines, 30000) && !p.HasExited, args + " 시작 실패: " + string.Join("\n", lines));
             return p;
         }
@@ -51,6 +51,10 @@ namespace MultiServer_Chess.Tests
         public bool Stop()
         {
             chess.StandardInput.WriteLine();
+            lock (output)
+                while (!output.Contains(null))
+                    if (!Monitor.Wait(output, 30000))
+                        return false;
             return chess.WaitForExit(30000);
         }
 
@@ -62,7 +66,8 @@ namespace MultiServer_Chess.Tests
         }
     }
 
-    // 게임 클라이언트 역할: 받은 콜백을 "이름 값"으로 적어 둠.
+    // 게임 클라이언트 역할: 받은 콜백을 "이름 값"으로 적어 둠. 채널은 만들 때 바로 엶: Mono의 서버는 양방향 콜백이
+    // 남아 있는 동안 새 연결의 시작(preamble)에 답하지 않을 때가 있으므로, 테스트는 쓸 채널을 먼저 모두 엶.
     public class Client : IChessCallback, IUserCallback, IDisposable
     {
         readonly List<string> events = new List<string>();
@@ -75,7 +80,9 @@ namespace MultiServer_Chess.Tests
         {
             DuplexChannelFactory<T> factory = new DuplexChannelFactory<T>(new InstanceContext(this), new NetTcpBinding(SecurityMode.None) { SendTimeout = TimeSpan.FromSeconds(20) }, addr);
             factories.Add(factory);
-            return factory.CreateChannel();
+            T channel = factory.CreateChannel();
+            ((IClientChannel)channel).Open();
+            return channel;
         }
 
         void Add(string e) { lock (events) { events.Add(e); Monitor.PulseAll(events); } }
