@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Data;
 using System.Data.SqlClient;
 
@@ -15,6 +16,7 @@ namespace MultiServer_Chess
             Singleton = new WbDB();
         }
 
+        // 여러 세션이 같이 쓰는 연결: 이 연결을 쓰는 메서드는 Synchronized로 한 번에 하나씩 돎.
         private SqlConnection conn = new SqlConnection();
 
         private WbDB() { }
@@ -35,6 +37,7 @@ namespace MultiServer_Chess
             Console.WriteLine("데이터베이스 연결 해제");
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void AddPersonal(Personal personal)
         {
             if (conn.State == ConnectionState.Closed)
@@ -58,6 +61,7 @@ namespace MultiServer_Chess
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SelectPersonalRecord(string nickname, List<string> temp)
         {
             if (conn.State == ConnectionState.Closed)
@@ -82,6 +86,7 @@ namespace MultiServer_Chess
             reader.Close();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void AddTournament(Tournament tournament)
         {
             if (conn.State == ConnectionState.Closed)
@@ -105,6 +110,7 @@ namespace MultiServer_Chess
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SelectTournamentRecord(string nickname, List<string> temp)
         {
             if (conn.State == ConnectionState.Closed)
@@ -129,6 +135,7 @@ namespace MultiServer_Chess
             reader.Close();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void AddRoomList(Room room)
         {
             if (conn.State == ConnectionState.Closed)
@@ -162,6 +169,7 @@ namespace MultiServer_Chess
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SelectRoomList(ref string temp)
         {
             if (conn.State == ConnectionState.Closed)
@@ -181,6 +189,7 @@ namespace MultiServer_Chess
             reader.Close();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void DeleteRoom(string name)
         {
             if (conn.State == ConnectionState.Closed)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace MultiServer_Chess.Tests
@@ -47,6 +48,29 @@ namespace MultiServer_Chess.Tests
             }
             Assert.Equal(new[] { "Player01", "Player01,Player02,Player03", "Player02" }, rows.GetRange(2, 3));
             Assert.Equal(5, rows.Count);
+        }
+
+        // 작업 5, 6의 WbDB: 여러 세션이 동시에 방을 만들고 목록을 읽어도 같이 쓰는 연결이 깨지지 않고 모두 저장됨.
+        [Fact]
+        public void RoomListCallsAtTheSameTime()
+        {
+            string rooms = string.Empty;
+            WbDB.Singleton.Open();
+            try
+            {
+                Parallel.For(0, 40, i =>
+                {
+                    string temp = string.Empty;
+                    WbDB.Singleton.AddRoomList(new Room(0, 2, "방" + i, 1, 2, "Owner" + i));
+                    WbDB.Singleton.SelectRoomList(ref temp);
+                });
+                WbDB.Singleton.SelectRoomList(ref rooms);
+            }
+            finally
+            {
+                WbDB.Singleton.Close();
+            }
+            Assert.Equal(40, rooms.Split('$').Length - 1);
         }
 
         [Fact]
