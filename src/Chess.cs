@@ -120,7 +120,8 @@ namespace MultiServer_Chess
             GameRoom list = new GameRoom();
             list.MyRoom = new UserInfo(_UserHandler);
             list.Pname = name;
-            RoomList.Add(list);
+            lock (syncObj)
+                RoomList.Add(list);
         }
 
         public void MakeGameRoom(int idx, int type, string roomtitle, int now, int max, string pname)
@@ -157,14 +158,17 @@ namespace MultiServer_Chess
 
         public void GetUserName(string name)
         {
-            foreach(var room in RoomList)
+            lock (syncObj)
             {
-                if(name==room.Pname)
+                foreach(var room in RoomList)
                 {
-                    BroadcastList(name, "ReturnUserName");
+                    if(name==room.Pname)
+                    {
+                        BroadcastList(name, "ReturnUserName");
+                    }
+                    else
+                        Console.WriteLine("유저 네임을 찾을 수 없습니다.");
                 }
-                else
-                    Console.WriteLine("유저 네임을 찾을 수 없습니다.");
             }
         }
 
@@ -172,9 +176,12 @@ namespace MultiServer_Chess
         {
             if (List != null)
             {
-                foreach (var item in List)
+                lock (syncObj)
                 {
-                    item.MyGame.BeginInvoke(name, msgType, new AsyncCallback(EndAsync),null);
+                    foreach (var item in List)
+                    {
+                        item.MyGame.BeginInvoke(name, msgType, new AsyncCallback(EndAsync),null);
+                    }
                 }
             }
         }
@@ -183,9 +190,12 @@ namespace MultiServer_Chess
         {
             if (RoomList != null)
             {
-                foreach (var item in RoomList)
+                lock (syncObj)
                 {
-                    item.MyRoom.BeginInvoke(msg, msgType, new AsyncCallback(_EndAsync), null);
+                    foreach (var item in RoomList)
+                    {
+                        item.MyRoom.BeginInvoke(msg, msgType, new AsyncCallback(_EndAsync), null);
+                    }
                 }
             }
         }
@@ -262,7 +272,8 @@ namespace MultiServer_Chess
             }
             catch
             {
-                List.RemoveAll(item => item.MyGame == sk);
+                lock (syncObj)
+                    List.RemoveAll(item => item.MyGame == sk);
             }
         }
 
@@ -281,7 +292,8 @@ namespace MultiServer_Chess
             }
             catch
             {
-                RoomList.RemoveAll(item => item.MyRoom == sk);
+                lock (syncObj)
+                    RoomList.RemoveAll(item => item.MyRoom == sk);
             }
         }
     }
