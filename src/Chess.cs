@@ -144,6 +144,7 @@ namespace MultiServer_Chess
             catch
             {
                 Console.WriteLine("???");
+                throw;
             }
         }
 

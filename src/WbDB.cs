@@ -201,7 +201,7 @@ namespace MultiServer_Chess
             SqlParameter prmPname = new SqlParameter("@Pname", name);
             cmd.Parameters.Add(prmPname);
 
-            if (cmd.ExecuteNonQuery() != 1)
+            if (cmd.ExecuteNonQuery() < 1)
             {
                 throw new Exception("추가 실패");
             }
