@@ -108,7 +108,6 @@ namespace MultiServer_Chess
 
         public void Leave(string name)
         {
-            string msg = String.Format(name + "이가 나갔습니다");
             lock (syncObj)
                 List.RemoveAll(item => item.name == name);
             BroadcastMessage(name, "UserLeave");
